@@ -1,5 +1,6 @@
 // Stand-in for the SPT server's library (SPTarkov.Server.Core): the services and attributes that the mods use, and no more.
 using System.Reflection;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using SPTarkov.Server.Core.Models.Logging;
 using SPTarkov.Server.Core.Models.Spt.Server;
@@ -64,7 +65,7 @@ namespace SPTarkov.Server.Core.Utils
 {
     public class JsonUtil
     {
-        private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
+        private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         public string? Serialize<T>(T? value) => JsonSerializer.Serialize(value, Options);
 

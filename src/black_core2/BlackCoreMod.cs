@@ -19,24 +19,24 @@ namespace black_core2
     [Injectable(TypePriority = 400001)]
     public class BlackCoreMod : IOnLoad
     {
-        private ISptLogger<BlackCoreMod> _l;
-        private DatabaseService _db;
-        private ModHelper _mh;
-        private JsonUtil _ju;
+        private ISptLogger<BlackCoreMod> _logger;
+        private DatabaseService _databaseService;
+        private ModHelper _modHelper;
+        private JsonUtil _jsonUtil;
         private MemberInfo _itemPropsMember;
 
         public BlackCoreMod(ISptLogger<BlackCoreMod> logger, DatabaseService databaseService, ModHelper modHelper, JsonUtil jsonUtil)
         {
-            _l = logger;
-            _db = databaseService;
-            _mh = modHelper;
-            _ju = jsonUtil;
+            _logger = logger;
+            _databaseService = databaseService;
+            _modHelper = modHelper;
+            _jsonUtil = jsonUtil;
         }
 
         public Task OnLoad()
         {
-            _l.LogWithColor("[BlackCore] 메타데이터 형식 교정 완료", LogTextColor.White, LogBackgroundColor.Magenta);
-            var db = _db.GetTables();
+            _logger.LogWithColor("[BlackCore] 메타데이터 형식 교정 완료", LogTextColor.White, LogBackgroundColor.Magenta);
+            var db = _databaseService.GetTables();
 
             // 클래스 구조 유동적 대응: 프로퍼티(Properties)와 필드(<Properties>k__BackingField) 모두 탐색
             Type tType = typeof(SPTarkov.Server.Core.Models.Eft.Common.Tables.TemplateItem);
@@ -50,11 +50,11 @@ namespace black_core2
 
             if (_itemPropsMember == null)
             {
-                _l.Error("[BlackCore] 치명적 오류: Props 변수 확보 실패.");
+                _logger.Error("[BlackCore] 치명적 오류: Props 변수 확보 실패.");
                 return Task.CompletedTask;
             }
 
-            string path = _mh.GetAbsolutePathToModFolder(Assembly.GetExecutingAssembly());
+            string path = _modHelper.GetAbsolutePathToModFolder(Assembly.GetExecutingAssembly());
             string dbPath = Path.Combine(path, "database");
 
             try
@@ -71,7 +71,7 @@ namespace black_core2
                         string? cloneId = data["clone"]?.ToString();
                         if (!string.IsNullOrEmpty(cloneId) && db.Templates.Items.TryGetValue(cloneId, out var tempItem))
                         {
-                            string? baseJson = _ju.Serialize(tempItem);
+                            string? baseJson = _jsonUtil.Serialize(tempItem);
                             if (baseJson == null) continue;
                             
                             var merged = JObject.Parse(baseJson);
@@ -80,7 +80,7 @@ namespace black_core2
 
                             if (data["items"] is JObject changes) CompareAndReplace(merged, changes);
 
-                            var result = _ju.Deserialize<SPTarkov.Server.Core.Models.Eft.Common.Tables.TemplateItem>(merged.ToString());
+                            var result = _jsonUtil.Deserialize<SPTarkov.Server.Core.Models.Eft.Common.Tables.TemplateItem>(merged.ToString());
                             if (result != null)
                             {
                                 db.Templates.Items[id] = result;
@@ -110,10 +110,10 @@ namespace black_core2
                     }
                 }
 
-                _l.Success($"[BlackCore] 총 {count}곳의 슬롯에 호환성 등록");
-                _l.Success("[BlackCore] 모든 컴파일 오류 해결 완료");
+                _logger.Success($"[BlackCore] 총 {count}곳의 슬롯에 호환성 등록");
+                _logger.Success("[BlackCore] 모든 컴파일 오류 해결 완료");
             }
-            catch (Exception e) { _l.Error("[BlackCore] 찐빠 발생: " + e.Message); }
+            catch (Exception e) { _logger.Error("[BlackCore] 찐빠 발생: " + e.Message); }
 
             return Task.CompletedTask;
         }

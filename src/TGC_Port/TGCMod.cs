@@ -228,7 +228,7 @@ public class TGCMod(
         string tradersPath = Path.Combine(dbPath, "traders");
         if (!Directory.Exists(tradersPath)) return;
 
-        string raglaId = "5ac3b934156ae10c4430e83c"; // 래그맨 ID
+        string ragmanId = "5ac3b934156ae10c4430e83c"; // 래그맨 ID
 
         foreach (var traderDir in Directory.GetDirectories(tradersPath))
         {
@@ -239,15 +239,15 @@ public class TGCMod(
                 if (File.Exists(assortPath))
                 {
                     var assortData = jsonUtil.Deserialize<TraderAssort>(File.ReadAllText(assortPath));
-                    if (assortData != null && db.Traders.ContainsKey((MongoId)raglaId))
+                    if (assortData != null && db.Traders.ContainsKey((MongoId)ragmanId))
                     {
                         // [방어 코드] Vanilla DB에 실제로 존재하는 아이템인지 검사하고, 없으면 목록에서 제외(Remove)합니다.
                         int removedCount = assortData.Items.RemoveAll(x => !db.Templates.Items.ContainsKey((MongoId)x.Template.ToString()));
                         if (removedCount > 0) logger.Warning($"[TGC] DB에 없는 아이템 {removedCount}개를 상점에서 제외함.");
 
-                        db.Traders[(MongoId)raglaId].Assort.Items.AddRange(assortData.Items);
-                        foreach (var entry in assortData.BarterScheme) db.Traders[(MongoId)raglaId].Assort.BarterScheme[entry.Key] = entry.Value;
-                        foreach (var entry in assortData.LoyalLevelItems) db.Traders[(MongoId)raglaId].Assort.LoyalLevelItems[entry.Key] = entry.Value;
+                        db.Traders[(MongoId)ragmanId].Assort.Items.AddRange(assortData.Items);
+                        foreach (var entry in assortData.BarterScheme) db.Traders[(MongoId)ragmanId].Assort.BarterScheme[entry.Key] = entry.Value;
+                        foreach (var entry in assortData.LoyalLevelItems) db.Traders[(MongoId)ragmanId].Assort.LoyalLevelItems[entry.Key] = entry.Value;
                     }
                 }
 
@@ -259,21 +259,21 @@ public class TGCMod(
                     foreach (var token in suitsTokens)
                     {
                         if (token == null) continue;
-                        token["tid"] = raglaId;
-                        token["requiredTid"] = raglaId;
+                        token["tid"] = ragmanId;
+                        token["requiredTid"] = ragmanId;
                     }
 
                     var suits = jsonUtil.Deserialize<List<Suit>>(suitsTokens.ToString());
 
-                    if (suits != null && db.Traders.ContainsKey((MongoId)raglaId))
+                    if (suits != null && db.Traders.ContainsKey((MongoId)ragmanId))
                     {
-                        if (db.Traders[(MongoId)raglaId].Suits == null) db.Traders[(MongoId)raglaId].Suits = new List<Suit>();
+                        if (db.Traders[(MongoId)ragmanId].Suits == null) db.Traders[(MongoId)ragmanId].Suits = new List<Suit>();
 
                         // [방어 코드] Vanilla DB에 실제로 존재하는 의상인지 검사하고, 없으면 목록에서 제외(Remove)합니다.
                         int removedSuits = suits.RemoveAll(s => !db.Templates.Customization.ContainsKey(s.SuiteId));
                         if (removedSuits > 0) logger.Warning($"[TGC] DB에 없는 의상 {removedSuits}개를 상점에서 제외함.");
 
-                        db.Traders[(MongoId)raglaId].Suits.AddRange(suits);
+                        db.Traders[(MongoId)ragmanId].Suits.AddRange(suits);
                         logger.Success($"[TGC] {Path.GetFileName(traderDir)} 의상 -> 래그맨으로 이동.");
                     }
                 }

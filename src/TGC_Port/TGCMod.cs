@@ -33,8 +33,8 @@ public class TGCMod(
 
         Type itemType = typeof(TemplateItem);
         _itemPropsMember = itemType.GetField("<Properties>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
-                           ?? (MemberInfo?)itemType.GetProperty("Properties", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
-                           ?? (MemberInfo?)itemType.GetField("_props", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
+                           ?? itemType.GetProperty("Properties", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
+                           ?? itemType.GetField("_props", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)
                            ?? (MemberInfo?)itemType.GetProperty("Props", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
 
         if (_itemPropsMember == null)
@@ -100,7 +100,7 @@ public class TGCMod(
 
                 var cloneTargetId = entryData["clone"]?.ToString();
 
-                if (!string.IsNullOrEmpty(cloneTargetId) && db.Templates.Items.TryGetValue((MongoId)cloneTargetId, out var originalTemplate))
+                if (!string.IsNullOrEmpty(cloneTargetId) && db.Templates.Items.TryGetValue(cloneTargetId, out var originalTemplate))
                 {
                     var rawJson = jsonUtil.Serialize(originalTemplate);
                     if (rawJson == null) continue;
@@ -119,7 +119,7 @@ public class TGCMod(
                     var newTemplate = jsonUtil.Deserialize<TemplateItem>(templateJson.ToString());
                     if (newTemplate != null)
                     {
-                        db.Templates.Items[(MongoId)newItemId] = newTemplate;
+                        db.Templates.Items[newItemId] = newTemplate;
 
                         try
                         {
@@ -128,11 +128,11 @@ public class TGCMod(
 
                             db.Templates.Handbook.Items.Add(new HandbookItem
                             {
-                                Id = (MongoId)newItemId,
-                                ParentId = (MongoId)parentId,
+                                Id = newItemId,
+                                ParentId = parentId,
                                 Price = price
                             });
-                            db.Templates.Prices[(MongoId)newItemId] = price;
+                            db.Templates.Prices[newItemId] = price;
                         }
                         catch { }
 
@@ -173,7 +173,7 @@ public class TGCMod(
                 var newId = cloth.Key;
                 var cloneTargetId = cloth.Value?["clone"]?.ToString();
 
-                if (!string.IsNullOrEmpty(cloneTargetId) && db.Templates.Customization.TryGetValue((MongoId)cloneTargetId, out var originalCloth))
+                if (!string.IsNullOrEmpty(cloneTargetId) && db.Templates.Customization.TryGetValue(cloneTargetId, out var originalCloth))
                 {
                     var rawJson = jsonUtil.Serialize(originalCloth);
                     if (rawJson == null) continue;
@@ -188,7 +188,7 @@ public class TGCMod(
                     var newCloth = jsonUtil.Deserialize<CustomizationItem>(clothJson.ToString());
                     if (newCloth != null)
                     {
-                        db.Templates.Customization[(MongoId)newId] = newCloth;
+                        db.Templates.Customization[newId] = newCloth;
 
                         if (cloth.Value?["locales"] != null) InjectLocales(newId, cloth.Value["locales"]!, db);
                         count++;
@@ -216,7 +216,7 @@ public class TGCMod(
             {
                 foreach (var preset in presets)
                 {
-                    db.Globals.ItemPresets[(MongoId)preset.Key] = jsonUtil.Deserialize<Preset>(preset.Value.ToString());
+                    db.Globals.ItemPresets[preset.Key] = jsonUtil.Deserialize<Preset>(preset.Value.ToString());
                 }
             }
         }
@@ -239,15 +239,15 @@ public class TGCMod(
                 if (File.Exists(assortPath))
                 {
                     var assortData = jsonUtil.Deserialize<TraderAssort>(File.ReadAllText(assortPath));
-                    if (assortData != null && db.Traders.ContainsKey((MongoId)ragmanId))
+                    if (assortData != null && db.Traders.ContainsKey(ragmanId))
                     {
                         // [방어 코드] Vanilla DB에 실제로 존재하는 아이템인지 검사하고, 없으면 목록에서 제외(Remove)합니다.
-                        int removedCount = assortData.Items.RemoveAll(x => !db.Templates.Items.ContainsKey((MongoId)x.Template.ToString()));
+                        int removedCount = assortData.Items.RemoveAll(x => !db.Templates.Items.ContainsKey(x.Template));
                         if (removedCount > 0) logger.Warning($"[TGC] DB에 없는 아이템 {removedCount}개를 상점에서 제외함.");
 
-                        db.Traders[(MongoId)ragmanId].Assort.Items.AddRange(assortData.Items);
-                        foreach (var entry in assortData.BarterScheme) db.Traders[(MongoId)ragmanId].Assort.BarterScheme[entry.Key] = entry.Value;
-                        foreach (var entry in assortData.LoyalLevelItems) db.Traders[(MongoId)ragmanId].Assort.LoyalLevelItems[entry.Key] = entry.Value;
+                        db.Traders[ragmanId].Assort.Items.AddRange(assortData.Items);
+                        foreach (var entry in assortData.BarterScheme) db.Traders[ragmanId].Assort.BarterScheme[entry.Key] = entry.Value;
+                        foreach (var entry in assortData.LoyalLevelItems) db.Traders[ragmanId].Assort.LoyalLevelItems[entry.Key] = entry.Value;
                     }
                 }
 
@@ -265,15 +265,15 @@ public class TGCMod(
 
                     var suits = jsonUtil.Deserialize<List<Suit>>(suitsTokens.ToString());
 
-                    if (suits != null && db.Traders.ContainsKey((MongoId)ragmanId))
+                    if (suits != null && db.Traders.ContainsKey(ragmanId))
                     {
-                        if (db.Traders[(MongoId)ragmanId].Suits == null) db.Traders[(MongoId)ragmanId].Suits = new List<Suit>();
+                        if (db.Traders[ragmanId].Suits == null) db.Traders[ragmanId].Suits = new List<Suit>();
 
                         // [방어 코드] Vanilla DB에 실제로 존재하는 의상인지 검사하고, 없으면 목록에서 제외(Remove)합니다.
                         int removedSuits = suits.RemoveAll(s => !db.Templates.Customization.ContainsKey(s.SuiteId));
                         if (removedSuits > 0) logger.Warning($"[TGC] DB에 없는 의상 {removedSuits}개를 상점에서 제외함.");
 
-                        db.Traders[(MongoId)ragmanId].Suits.AddRange(suits);
+                        db.Traders[ragmanId].Suits.AddRange(suits);
                         logger.Success($"[TGC] {Path.GetFileName(traderDir)} 의상 -> 래그맨으로 이동.");
                     }
                 }

@@ -85,13 +85,13 @@ namespace black_core2
                             {
                                 db.Templates.Items[id] = result;
                                 
-                                db.Templates.Prices[id] = (double)(data["handbook"]?["Price"]?.Value<int>() ?? 0);
+                                db.Templates.Prices[id] = data["handbook"]?["Price"]?.Value<int>() ?? 0;
                                 
                                 var hb = db.Templates.Handbook.Items;
                                 hb.Add(new SPTarkov.Server.Core.Models.Eft.Common.Tables.HandbookItem { 
                                     Id = id, 
                                     ParentId = data["handbook"]?["ParentId"]?.ToString() ?? "", 
-                                    Price = (double)(data["handbook"]?["Price"]?.Value<int>() ?? 0)
+                                    Price = data["handbook"]?["Price"]?.Value<int>() ?? 0
                                 });
 
                                 if (data["locales"] is JToken locales) InjectLocales(id, locales, db);

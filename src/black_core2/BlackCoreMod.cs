@@ -87,8 +87,7 @@ namespace black_core2
                                 
                                 db.Templates.Prices[id] = data["handbook"]?["Price"]?.Value<int>() ?? 0;
                                 
-                                var hb = db.Templates.Handbook.Items;
-                                hb.Add(new SPTarkov.Server.Core.Models.Eft.Common.Tables.HandbookItem { 
+                                db.Templates.Handbook.Items.Add(new SPTarkov.Server.Core.Models.Eft.Common.Tables.HandbookItem { 
                                     Id = id, 
                                     ParentId = data["handbook"]?["ParentId"]?.ToString() ?? "", 
                                     Price = data["handbook"]?["Price"]?.Value<int>() ?? 0

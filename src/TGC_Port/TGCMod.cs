@@ -137,7 +137,7 @@ public class TGCMod(
                         catch { }
 
                         if (entryData["locales"] != null) InjectLocales(newItemId, entryData["locales"]!, db);
-                        AddCompatAndConflicts(cloneTargetId, newItemId, db);
+                        AddCompatibility(cloneTargetId, newItemId, db);
 
                         count++;
                     }
@@ -282,7 +282,7 @@ public class TGCMod(
         }
     }
 
-    private void AddCompatAndConflicts(string cloneId, string newId, DatabaseTables db)
+    private void AddCompatibility(string cloneId, string newId, DatabaseTables db)
     {
         // '나 자신'이나 '부모'는 수정하지 않도록 제외
         var compatItems = db.Templates.Items.Values

@@ -105,7 +105,7 @@ namespace black_core2
                     if (pair.Value?["enable"]?.Value<bool>() == true)
                     {
                         string? cloneId = pair.Value["clone"]?.ToString();
-                        if (!string.IsNullOrEmpty(cloneId)) count += AddCompatAndConflicts(cloneId, pair.Key, db);
+                        if (!string.IsNullOrEmpty(cloneId)) count += AddCompatibility(cloneId, pair.Key, db);
                     }
                 }
 
@@ -140,7 +140,7 @@ namespace black_core2
             return null;
         }
 
-        private int AddCompatAndConflicts(string cloneId, string newId, DatabaseTables db)
+        private int AddCompatibility(string cloneId, string newId, DatabaseTables db)
         {
             int count = 0;
             foreach (var vanilla in db.Templates.Items.Values)
